@@ -46,6 +46,11 @@ namespace WMDCFixer.Tests
         /// <summary>Runs the built exe under mono.</summary>
         public (int Code, string Screen) RunExe(string keys) => Run("mono " + Exe, keys);
 
+        /// <summary>Starts the program with the README's command, on a PC with WMDC installed.</summary>
+        public (int Code, string Screen) RunStart(string keys) => Run(Path.Combine(Root, "stubs", "start"), keys);
+
+        public string InstallFolder => Path.Combine(Folder, @"C:\Windows\WindowsMobile");
+
         static string Clean(string screen) => Regex.Replace(screen, @"\x1b(\[[0-9;?]*[A-Za-z]|\][^\x07]*\x07|[=>])|\r", "");
 
         static string FindRoot(string dir)
