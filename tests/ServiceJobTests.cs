@@ -25,6 +25,7 @@ namespace WMDCFixer.Tests
         {
             using var t = new Terminal();
             var (code, screen) = t.RunStart("L2nx0");
+            Assert.DoesNotContain("[!!]", screen);
             Assert.Contains("Patch Status: Applied", After(screen, "Fix applied!"));
             Assert.Equal(WmdcOpenBat, File.ReadAllText(Path.Combine(t.InstallFolder, "WmdcOpen.bat")));
             Assert.Equal(WmdcCloseOpenBat, File.ReadAllText(Path.Combine(t.InstallFolder, "WmdcCloseOpen.bat")));
