@@ -36,6 +36,7 @@ namespace Cmd
         static int Sc(string[] command)
         {
             string verb = command[1], name = command[2];
+            string api = verb == "config" ? "ChangeServiceConfig" : "ChangeServiceConfig2";
             using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + name, true))
             {
                 if (key == null || key.GetValue("ImagePath") == null)
@@ -59,9 +60,9 @@ namespace Cmd
                 else if (verb == "failure" && options.ContainsKey("reset=") && options.ContainsKey("actions="))
                     key.SetValue("FailureActions", FailureActions(int.Parse(options["reset="]), options["actions="]), RegistryValueKind.Binary);
                 else
-                    return InvalidParameter(verb);
+                    return InvalidParameter(api);
             }
-            Console.WriteLine(verb == "config" ? "[SC] ChangeServiceConfig SUCCESS" : "[SC] ChangeServiceConfig2 SUCCESS");
+            Console.WriteLine("[SC] " + api + " SUCCESS");
             return 0;
         }
 
@@ -84,9 +85,9 @@ namespace Cmd
             return blob;
         }
 
-        static int InvalidParameter(string verb)
+        static int InvalidParameter(string api)
         {
-            Console.WriteLine("[SC] " + (verb == "config" ? "ChangeServiceConfig" : "ChangeServiceConfig2") + " FAILED 87:");
+            Console.WriteLine("[SC] " + api + " FAILED 87:");
             Console.WriteLine();
             Console.WriteLine("The parameter is incorrect.");
             return 87;
