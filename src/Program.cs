@@ -478,11 +478,11 @@ namespace WMDCFixer
                         // set".
                         if (failureActions != null && failureActions.Length >= 28)
                         {
-                            // The action count is taken from byte 16. Action entries start at byte
+                            // The action count is taken from byte 12. Action entries start at byte
                             // 20, each 8 bytes long with the action type in its first 4 bytes. The
                             // loop also stops at the end of the buffer, so a count larger than the
                             // data cannot read past it. Type 1 is a restart action.
-                            int numActions = BitConverter.ToInt32(failureActions, 16);
+                            int numActions = BitConverter.ToInt32(failureActions, 12);
                             int offset = 20;
                             for (int i = 0; i < numActions && offset + 8 <= failureActions.Length; i++)
                             {

@@ -67,16 +67,17 @@ namespace Cmd
         }
 
         /// <summary>
-        /// The FailureActions blob as the program's status check reads it: a 20-byte header with the
-        /// reset period in seconds in bytes 0-3 and the number of actions in bytes 16-19, then 8
-        /// bytes an action, its type (restart = 1, none = 0) then its delay in ms.
+        /// The FailureActions blob as Windows keeps it: a 20-byte header with the reset period in
+        /// seconds in bytes 0-3 and the number of actions in bytes 12-15 (the reboot message,
+        /// command and actions pointers, which mean nothing in the registry, stay 0), then 8 bytes
+        /// an action, its type (restart = 1, none = 0) then its delay in ms.
         /// </summary>
         static byte[] FailureActions(int resetSeconds, string actions)
         {
             var parts = actions.Split('/');
             var blob = new byte[20 + 8 * (parts.Length / 2)];
             BitConverter.GetBytes(resetSeconds).CopyTo(blob, 0);
-            BitConverter.GetBytes(parts.Length / 2).CopyTo(blob, 16);
+            BitConverter.GetBytes(parts.Length / 2).CopyTo(blob, 12);
             for (int i = 0; i + 1 < parts.Length; i += 2)
             {
                 BitConverter.GetBytes(parts[i] == "restart" ? 1 : 0).CopyTo(blob, 20 + 4 * i);
