@@ -631,8 +631,7 @@ namespace WMDCFixer
                     p.WaitForExit(15000);
                     // Stdout and stderr are joined into one string, so on failure the caller shows
                     // whatever sc or cmd printed, whichever stream it came on.
-                    string output = (o + e).Trim();
-                    return Tuple.Create(p.ExitCode == 0, output);
+                    return Tuple.Create(p.ExitCode == 0, (o + e).Trim());
                 }
             }
             catch (Exception ex) { return Tuple.Create(false, ex.Message); }
