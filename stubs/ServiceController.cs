@@ -27,7 +27,7 @@ namespace System.ServiceProcess
             get
             {
                 using (var key = OpenService(false))
-                    return (ServiceControllerStatus)(int)(key.GetValue("Status") ?? 1);
+                    return (ServiceControllerStatus)(int)(key.GetValue("Status") ?? (int)ServiceControllerStatus.Stopped);
             }
         }
 
